@@ -98,6 +98,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
             var model = _multipleTaxesSettings.ToSettingsModel<ConfigurationModel>();
             model.IsRegisted = _PluginContext.IsRegisted;
             model.StoreUrl = _PluginContext.StoreUrl;
+            model.ActiveStoreScopeConfiguration = storeScope;
 
             var taxSettings = await _settingService.LoadSettingAsync<TaxSettings>(storeScope);
             model.DisplayTaxRates = taxSettings.DisplayTaxRates;            
@@ -131,7 +132,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
                 ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Orders.AdminOrderModelFactory", _AdminOrderModelFactory.GetType().Name));
 
             await ShowPluginStatusInfo();
-            return View(GetParamChecksum("MultipleTaxes1.0"), model);
+            return View("~/Plugins/MelveVo.Tax.MultipleTaxes/Views/Configure.cshtml", model);
         }
 
         [HttpPost]
@@ -169,6 +170,10 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
             SuccessNotification(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Success.SaveConfig"));
             return await Configure();
         }
+
+        public Task<IActionResult> PluginSystemInfo() => Configure();
+
+        public Task<IActionResult> Debug() => Configure();
 
         public async Task<IActionResult> ClearLogFile()
         {

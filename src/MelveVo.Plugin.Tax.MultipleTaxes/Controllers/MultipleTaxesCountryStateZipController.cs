@@ -104,7 +104,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
             if (string.IsNullOrWhiteSpace(value))
                 return value;
             value = value.Trim();
-            if (value == "Empty Zip")
+            if (value == "Empty Zip" || value == "*")
             {
                 // Avoid to duplicate 'Empty Zip' string
                 value = null;
@@ -193,7 +193,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
                         StoreId = taxRate.StoreId,
                         StoreName = (await _storeService.GetStoreByIdAsync(taxRate.StoreId))?.Name ?? "*",
                         TaxCategoryId = taxRate.TaxCategoryId,
-                        TaxCategoryName = (await _taxCategoryService.GetTaxCategoryByIdAsync(taxRate.TaxCategoryId))?.Name ?? string.Empty,
+                        TaxCategoryName = (await _taxCategoryService.GetTaxCategoryByIdAsync(taxRate.TaxCategoryId))?.Name ?? "*",
                         CountryId = taxRate.CountryId,
                         CountryName = (await _countryService.GetCountryByIdAsync(taxRate.CountryId))?.Name ?? "*",
                         StateProvinceId = taxRate.StateProvinceId,
