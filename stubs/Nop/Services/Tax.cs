@@ -215,7 +215,7 @@ namespace Nop.Services.Tax
 
         public virtual async Task<(decimal price, decimal taxRate)> GetProductPriceAsync(Product product, decimal price, bool includingTax, Customer customer)
         {
-            return await GetPriceAsync(product, 0, price, includingTax, customer ?? await _workContext.GetCurrentCustomerAsync(), _taxSettings.PricesIncludeTax);
+            return await GetPriceAsync(product, 0, price, includingTax, customer, _taxSettings.PricesIncludeTax);
         }
 
         public virtual async Task<(decimal price, decimal taxRate)> GetShippingPriceAsync(decimal price, bool includingTax, Customer customer)
