@@ -96,7 +96,8 @@ foreach (var startup in startups)
 //settings, event consumers and mapper profiles
 var types = assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsClass && !t.IsAbstract).ToList();
 foreach (var type in types.Where(t => typeof(ISettings).IsAssignableFrom(t)))
-    services.AddScoped(type, serviceProvider => serviceProvider.GetRequiredService<ISettingService>().LoadSettingAsync(type).Result);
+    services.AddScoped(type, serviceProvider => serviceProvider.GetRequiredService<ISettingService>()
+        .LoadSettingAsync(type, serviceProvider.GetRequiredService<IStoreContext>().GetCurrentStoreAsync().Result?.Id ?? 0).Result);
 foreach (var type in types)
     foreach (var consumer in type.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
         services.AddScoped(consumer, type);

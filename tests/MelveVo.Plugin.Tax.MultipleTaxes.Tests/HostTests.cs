@@ -31,7 +31,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task Uninstall_removes_the_plugin_resources_and_settings()
+    public async Task Uninstall_removes_the_plugin_resources_settings_and_rates_and_it_installs_again()
     {
         using var host = await Host.InstalledAsync();
 
@@ -40,6 +40,10 @@ public class HostTests
         Assert.Contains("<td>No</td>", list);
         Assert.Equal(0, host.Query(db => db.GetTable<LocaleStringResource>().Count(r => r.ResourceName.StartsWith("plugins.melvevo.multipletaxes"))));
         Assert.Equal(0, host.Query(db => db.GetTable<Setting>().Count(s => s.Name.StartsWith("multipletaxessettings."))));
+        Assert.Equal(0, host.Query(db => db.Execute<int>("select count(*) from sqlite_master where name = 'MelveVoMultipleTaxesRate'")));
+
+        Assert.Contains("<td>Yes</td>", await host.PostAsync(Host.Admin, "/Admin/Plugin/Install?systemName=MelveVo.Tax.MultipleTaxes"));
+        Assert.Equal(13, host.Query(db => db.GetTable<MultipleTaxRate>().Count()));
     }
 
     [Fact]

@@ -57,6 +57,10 @@ public class SettingsTests
         }));
         Assert.Equal("True", host.Setting("taxsettings.displaytaxrates", 1));
         Assert.Equal("False", host.Setting("taxsettings.displaytaxrates"));
+        //the store's cart loads the store's own value
+        var totals = await host.GetJsonAsync(Host.BritishColumbia, "/cart/ordertotals");
+        Assert.True(totals.GetProperty("DisplayTaxRates").GetBoolean());
+        Assert.Equal(2, totals.GetProperty("TaxRates").GetArrayLength());
         await client.PostAsync(Settings + "Configure", new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string>()));
         Assert.Null(host.Setting("taxsettings.displaytaxrates", 1));
     }

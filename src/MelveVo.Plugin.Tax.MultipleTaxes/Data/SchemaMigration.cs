@@ -22,6 +22,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Data
         public override void Down()
         {
             DeleteOldTable();
+            Delete.Table(Nop.Data.Mapping.NameCompatibilityManager.GetTableName(typeof(Domain.MultipleTaxRate)));
         }
         private void DeleteOldTable()
         {
