@@ -32,9 +32,9 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes
 
             packageSettings.Version = 200;
 
-            settings.SaveSetting(packageSettings);
-
             objectContext.UpdateInstallationScript(packageSettings.Version);
+
+            settings.SaveSetting(packageSettings);
         }
 
         /// <summary>

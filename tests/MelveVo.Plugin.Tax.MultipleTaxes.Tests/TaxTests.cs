@@ -2,6 +2,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Tax;
+using Nop.Services.Configuration;
 using Nop.Services.Tax;
 using Nop.Web.Factories;
 using Xunit;
@@ -38,6 +40,18 @@ public class TaxTests : IClassFixture<InstalledHost>
         //products 1040 + shipping 15 + fee 10, at 5 % and 7 %
         Assert.Equal("$127.80", totals.GetProperty("Tax").GetString());
         Assert.Equal("0% $0.00; 5% $53.25; 7% $74.55", Lines(totals.GetProperty("TaxRates")));
+
+        //prices include tax: each tax's part of 1040 is taken at the combined 12 %
+        using (var scope = host.Services.CreateScope())
+        {
+            var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
+            var taxSettings = await settingService.LoadSettingAsync<TaxSettings>();
+            taxSettings.PricesIncludeTax = true;
+            await settingService.SaveSettingAsync(taxSettings);
+        }
+        totals = await host.GetJsonAsync(Host.BritishColumbia, "/cart/ordertotals");
+        Assert.Equal("$114.43", totals.GetProperty("Tax").GetString());
+        Assert.Equal("0% $0.00; 5% $47.68; 7% $66.75", Lines(totals.GetProperty("TaxRates")));
     }
 
     [Fact]

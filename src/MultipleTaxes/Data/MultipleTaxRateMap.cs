@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Data
     {
         public override void Configure(EntityTypeBuilder<MultipleTaxRate> builder)
         {
-            builder.ToTable(PluginLog.SystemName, MultipleTaxesDefaults.MultipleTaxRateTableName);
+            builder.ToTable(MultipleTaxesDefaults.MultipleTaxRateTableName);
             builder.HasKey(taxRate => taxRate.Id);
 
             builder.Property(taxRate => taxRate.Percentage).HasColumnType("decimal(18, 4)");

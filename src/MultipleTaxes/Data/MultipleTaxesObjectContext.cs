@@ -94,7 +94,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Data
         /// <returns>An IQueryable representing the raw SQL query</returns>
         public virtual IQueryable<TQuery> QueryFromSql<TQuery>(string sql, params object[] parameters) where TQuery : class
         {
-            return Query<TQuery>().FromSql(sql);
+            return Query<TQuery>().FromSql(CreateSqlWithParameters(sql, parameters), parameters);
         }
 
         /// <summary>

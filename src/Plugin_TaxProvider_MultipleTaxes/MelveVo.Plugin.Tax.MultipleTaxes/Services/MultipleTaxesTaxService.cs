@@ -177,7 +177,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Services
                 {
                     foreach (var taxRate in taxRates)
                     {
-                        taxRate.Amount = price / (100 + taxRate.Rate) * taxRate.Rate;
+                        taxRate.Amount = price / (100 + sumTax) * taxRate.Rate;
                     }
                 }
             }
