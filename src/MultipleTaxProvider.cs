@@ -170,11 +170,11 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes
 
             var taxRates = new SortedDictionary<decimal, decimal>();
 
-            var (shoppingCartSubTotal, _, _, _, srTaxRates) =
+            var (shoppingCartSubTotal, _, _, _, subTotalTaxRates) =
                 await _orderTotalCalculationService.GetShoppingCartSubTotalAsync(taxTotalRequest.ShoppingCart, false);
 
             decimal shoppingProductTaxes = 0;
-            foreach (var pair in srTaxRates)
+            foreach (var pair in subTotalTaxRates)
             {
                 var rate = pair.Key;
                 var value = pair.Value;
@@ -194,7 +194,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes
             if (_debug)
             {
                 sb.AppendLine("productrates:");
-                foreach (var pair in srTaxRates)
+                foreach (var pair in subTotalTaxRates)
                 {
                     var rate = pair.Key;
                     var value = pair.Value;
@@ -213,19 +213,19 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes
 
                 if (shoppingCartShippingBase.HasValue && shoppingCartShippingExclTax.HasValue)
                 {
-                    var shippingTax = _taxSettings.ShippingTaxClassId;
+                    var shippingTaxClassId = _taxSettings.ShippingTaxClassId;
                     var includingTax = _taxSettings.ShippingPriceIncludesTax;
-                    var (_, srTaxRates2) =
-                        await taxService.GetProductPriceTaxRatesAsync(product: null, shippingTax, shoppingCartShippingBase.Value,
+                    var (_, shippingTaxRates) =
+                        await taxService.GetProductPriceTaxRatesAsync(product: null, shippingTaxClassId, shoppingCartShippingBase.Value,
                             taxTotalRequest.Customer, includingTax);
 
-                    shippingTotalTaxes = srTaxRates2.Sum(t => t.Amount);
+                    shippingTotalTaxes = shippingTaxRates.Sum(t => t.Amount);
 
-                    MergeOrder(taxRates, srTaxRates2);
+                    MergeTaxRates(taxRates, shippingTaxRates);
                     if (_debug)
                     {
                         sb.AppendLine("shippingrates:");
-                        foreach (var pair in srTaxRates2)
+                        foreach (var pair in shippingTaxRates)
                         {
                             sb.AppendLine($"rate: {pair.Rate}, tax: {pair.Amount}");
                         }
@@ -239,23 +239,23 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes
                 if (_taxSettings.PaymentMethodAdditionalFeeIsTaxable)
                 {
                     var paymentmethod = taxTotalRequest.Customer != null ? await _genericAttributeService.GetAttributeAsync<string>(taxTotalRequest.Customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, taxTotalRequest.StoreId): string.Empty;
-                    var paymentBaseTax = await _paymentService.GetAdditionalHandlingFeeAsync(taxTotalRequest.ShoppingCart, paymentmethod);
+                    var paymentMethodAdditionalFee = await _paymentService.GetAdditionalHandlingFeeAsync(taxTotalRequest.ShoppingCart, paymentmethod);
 
                     var (paymentMethodNoTax, _) =
-                        await taxService.GetPaymentMethodAdditionalFeeAsync(paymentBaseTax, false, taxTotalRequest.Customer);
-                    var paymentTax = _taxSettings.PaymentMethodAdditionalFeeTaxClassId;
+                        await taxService.GetPaymentMethodAdditionalFeeAsync(paymentMethodAdditionalFee, false, taxTotalRequest.Customer);
+                    var paymentTaxClassId = _taxSettings.PaymentMethodAdditionalFeeTaxClassId;
                     var includingTax = _taxSettings.PaymentMethodAdditionalFeeIncludesTax;
 
-                    var (_, srTaxRates3) =
-                        await taxService.GetProductPriceTaxRatesAsync(product: null, paymentTax, paymentMethodNoTax, taxTotalRequest.Customer, includingTax);
+                    var (_, paymentTaxRates) =
+                        await taxService.GetProductPriceTaxRatesAsync(product: null, paymentTaxClassId, paymentMethodNoTax, taxTotalRequest.Customer, includingTax);
 
-                    paymentTaxes = srTaxRates3.Sum(t => t.Amount);
+                    paymentTaxes = paymentTaxRates.Sum(t => t.Amount);
 
-                    MergeOrder(taxRates, srTaxRates3);
+                    MergeTaxRates(taxRates, paymentTaxRates);
                     if (_debug)
                     {
                         sb.AppendLine("Payment rates:");
-                        foreach (var pair in srTaxRates3)
+                        foreach (var pair in paymentTaxRates)
                         {
                             sb.AppendLine($"rate: {pair.Rate}, tax: {pair.Amount}");
                         }
@@ -431,18 +431,18 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes
             }
         }
 
-        private void MergeOrder(SortedDictionary<decimal, decimal> objectA, IList<TaxRateAmount> objectB)
+        private void MergeTaxRates(SortedDictionary<decimal, decimal> taxRates, IList<TaxRateAmount> taxRateAmounts)
         {
-            foreach (var entryB in objectB)
+            foreach (var taxRateAmount in taxRateAmounts)
             {
 
-                if (!objectA.ContainsKey(entryB.Rate))
+                if (!taxRates.ContainsKey(taxRateAmount.Rate))
                 {
-                    objectA.Add(entryB.Rate, entryB.Amount);
+                    taxRates.Add(taxRateAmount.Rate, taxRateAmount.Amount);
                 }
                 else
                 {
-                    objectA[entryB.Rate] = objectA[entryB.Rate] + entryB.Amount;
+                    taxRates[taxRateAmount.Rate] = taxRates[taxRateAmount.Rate] + taxRateAmount.Amount;
                 }
             }
         }
