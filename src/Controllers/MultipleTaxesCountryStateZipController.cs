@@ -114,7 +114,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
 
         private string GetLocalResource(string resKey)
         {
-            return System.String.Format("/Plugins/MelveVo.Tax.MultipleTaxes/Resources/{0}.cshtml", resKey);
+            return string.Format("/Plugins/MelveVo.Tax.MultipleTaxes/Resources/{0}.cshtml", resKey);
         }
 
         #endregion

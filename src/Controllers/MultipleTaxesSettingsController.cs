@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
 
         #region Methods
 
-        private async System.Threading.Tasks.Task ShowPluginStatusInfo()
+        private async Task ShowPluginStatusInfo()
         {
             if (_PluginContext.IsExpired)
             {
@@ -94,8 +94,8 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
             if (!await _permissionService.AuthorizeAsync(StandardPermissionProvider.ManageTaxSettings)) return AccessDeniedView();
             await InstallLocaleResources.UpdateAsync();            
             var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-            var _multipleTaxesSettings = await _settingService.LoadSettingAsync<MultipleTaxesSettings>();
-            var model = _multipleTaxesSettings.ToSettingsModel<ConfigurationModel>();
+            var multipleTaxesSettings = await _settingService.LoadSettingAsync<MultipleTaxesSettings>();
+            var model = multipleTaxesSettings.ToSettingsModel<ConfigurationModel>();
             model.IsRegisted = _PluginContext.IsRegisted;
             model.StoreUrl = _PluginContext.StoreUrl;
             model.ActiveStoreScopeConfiguration = storeScope;
@@ -108,28 +108,28 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
                 model.DisplayTaxRates_OverrideForStore = await _settingService.SettingExistsAsync(taxSettings, x => x.DisplayTaxRates, storeScope);
             }
 
-            var _ShoppingCartModelFactory = EngineContext.Current.Resolve<Nop.Web.Factories.IShoppingCartModelFactory>();
-            if (!(_ShoppingCartModelFactory is Services.OverriddenShoppingCartModelFactory))
-                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Web.Factories.ShoppingCartModelFactory", _ShoppingCartModelFactory.GetType().Name));
-            var _PdfService = EngineContext.Current.Resolve<IPdfService>();
-            if (!(_PdfService is Services.OverriddenPdfService))
-                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Common.PdfService", _PdfService.GetType().Name)); 
+            var shoppingCartModelFactory = EngineContext.Current.Resolve<Nop.Web.Factories.IShoppingCartModelFactory>();
+            if (!(shoppingCartModelFactory is Services.OverriddenShoppingCartModelFactory))
+                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Web.Factories.ShoppingCartModelFactory", shoppingCartModelFactory.GetType().Name));
+            var pdfService = EngineContext.Current.Resolve<IPdfService>();
+            if (!(pdfService is Services.OverriddenPdfService))
+                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Common.PdfService", pdfService.GetType().Name)); 
 
-            var _MessageTokenProvider = EngineContext.Current.Resolve<IMessageTokenProvider>();
-            if (!(_MessageTokenProvider is Services.OverriddenMessageTokenProvider))
-                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Messages.MessageTokenProvider", _MessageTokenProvider.GetType().Name));
+            var messageTokenProvider = EngineContext.Current.Resolve<IMessageTokenProvider>();
+            if (!(messageTokenProvider is Services.OverriddenMessageTokenProvider))
+                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Messages.MessageTokenProvider", messageTokenProvider.GetType().Name));
 
-            var _OrderModelFactory = EngineContext.Current.Resolve<Nop.Web.Factories.IOrderModelFactory>();
-            if (!(_OrderModelFactory is Services.OverriddenOrderModelFactory))
-                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Web.Factories.OrderModelFactory", _OrderModelFactory.GetType().Name));
+            var orderModelFactory = EngineContext.Current.Resolve<Nop.Web.Factories.IOrderModelFactory>();
+            if (!(orderModelFactory is Services.OverriddenOrderModelFactory))
+                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Web.Factories.OrderModelFactory", orderModelFactory.GetType().Name));
 
-            var _OrderTotalCalculationService = EngineContext.Current.Resolve<IOrderTotalCalculationService>();
-            if (!(_OrderTotalCalculationService is Services.MultipleTaxesOrderTotalCalculationService))
-                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Orders.OrderTotalCalculationService", _OrderTotalCalculationService.GetType().Name));
+            var orderTotalCalculationService = EngineContext.Current.Resolve<IOrderTotalCalculationService>();
+            if (!(orderTotalCalculationService is Services.MultipleTaxesOrderTotalCalculationService))
+                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Orders.OrderTotalCalculationService", orderTotalCalculationService.GetType().Name));
 
-            var _AdminOrderModelFactory = EngineContext.Current.Resolve<Nop.Web.Areas.Admin.Factories.IOrderModelFactory>();
-            if (!(_AdminOrderModelFactory is Services.OverriddenAdminOrderModelFactory))
-                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Orders.AdminOrderModelFactory", _AdminOrderModelFactory.GetType().Name));
+            var adminOrderModelFactory = EngineContext.Current.Resolve<Nop.Web.Areas.Admin.Factories.IOrderModelFactory>();
+            if (!(adminOrderModelFactory is Services.OverriddenAdminOrderModelFactory))
+                ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.MultipleTaxes.Err.IncorrectFactory"), "Nop.Services.Orders.AdminOrderModelFactory", adminOrderModelFactory.GetType().Name));
 
             await ShowPluginStatusInfo();
             return View("~/Plugins/MelveVo.Tax.MultipleTaxes/Views/Configure.cshtml", model);
@@ -142,11 +142,11 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
             if (ModelState.IsValid)
             {
                 var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-                var _MultipleTaxesSettings = await _settingService.LoadSettingAsync<MultipleTaxesSettings>();
-                _MultipleTaxesSettings = model.ToSettings(_MultipleTaxesSettings);                
+                var multipleTaxesSettings = await _settingService.LoadSettingAsync<MultipleTaxesSettings>();
+                multipleTaxesSettings = model.ToSettings(multipleTaxesSettings);                
 
-                await _settingService.SaveSettingAsync(_MultipleTaxesSettings, x => x.showDebugInfo, 0, false);
-                await _settingService.SaveSettingAsync(_MultipleTaxesSettings, x => x.SerialNumber, 0, false);
+                await _settingService.SaveSettingAsync(multipleTaxesSettings, x => x.showDebugInfo, 0, false);
+                await _settingService.SaveSettingAsync(multipleTaxesSettings, x => x.SerialNumber, 0, false);
 
                 var taxSettings = await _settingService.LoadSettingAsync<TaxSettings>(storeScope);
                 taxSettings.DisplayTaxRates = model.DisplayTaxRates;
@@ -154,7 +154,6 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Controllers
 
                 await _settingService.ClearCacheAsync();
                 await _PluginContext.RefreshRegisterAsync();
-                _MultipleTaxesSettings = null;
             }
             else
             {

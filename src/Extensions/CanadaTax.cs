@@ -15,10 +15,10 @@ public static class CanadaTax
     {
 
         var taxRepository = EngineContext.Current.Resolve<IRepository<MultipleTaxRate>>();
-        var _countryService = EngineContext.Current.Resolve<ICountryService>();
-        var _stateProvinceService = EngineContext.Current.Resolve<IStateProvinceService>();
+        var countryService = EngineContext.Current.Resolve<ICountryService>();
+        var stateProvinceService = EngineContext.Current.Resolve<IStateProvinceService>();
         var store = await EngineContext.Current.Resolve<IStoreContext>().GetCurrentStoreAsync();
-        var country = await _countryService.GetCountryByTwoLetterIsoCodeAsync("CA");
+        var country = await countryService.GetCountryByTwoLetterIsoCodeAsync("CA");
         if (country != null)
         {
             //delete old tax rate(s)
@@ -30,7 +30,7 @@ public static class CanadaTax
 
 
             var rates = new List<MultipleTaxRate>();
-            var provinces = await _stateProvinceService.GetStateProvincesByCountryIdAsync(country.Id, 0, true);
+            var provinces = await stateProvinceService.GetStateProvincesByCountryIdAsync(country.Id, 0, true);
             foreach (var province in provinces)
             {
                 decimal tax1 = 0;

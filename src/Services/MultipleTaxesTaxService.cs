@@ -121,26 +121,26 @@ namespace MelveVo.Plugin.Tax.MultipleTaxes.Services
             }
 
             //get VAT rate
-            var vatRateComputed = await activeTaxProvider.GetTaxRatesAsync(calculateTaxRequest);
+            var taxRateComputed = await activeTaxProvider.GetTaxRatesAsync(calculateTaxRequest);
 
-            if (vatRateComputed != null)
+            if (taxRateComputed != null)
             {
                 taxRates.Add(new TaxRateAmount
                 {
-                    Name = vatRateComputed.Name,
-                    Rate = vatRateComputed.Percentage
+                    Name = taxRateComputed.Name,
+                    Rate = taxRateComputed.Percentage
                 });
 
                 taxRates.Add(new TaxRateAmount
                 {
-                    Name = vatRateComputed.Name2,
-                    Rate = vatRateComputed.Percentage2
+                    Name = taxRateComputed.Name2,
+                    Rate = taxRateComputed.Percentage2
                 });
 
                 taxRates.Add(new TaxRateAmount
                 {
-                    Name = vatRateComputed.Name3,
-                    Rate = vatRateComputed.Percentage3
+                    Name = taxRateComputed.Name3,
+                    Rate = taxRateComputed.Percentage3
                 });
             }
 
